@@ -1,0 +1,13 @@
+using System.Runtime.InteropServices;
+
+namespace UnityEditor.OSXStandalone.CodeSigning
+{
+    [StructLayout(LayoutKind.Sequential)]
+    struct CodeSignatureSectionIndex
+    {
+        public BigEndianUInt type;
+        // This file offset is relative to the start of the CodeSignatureSegmentHeader.
+        // It's the offset to a CodeSignatureSection, starting with a CodeSignatureSectionHeader.
+        public BigEndianUInt offset;
+    }
+}
