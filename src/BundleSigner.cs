@@ -244,7 +244,7 @@ namespace UnityEditor.OSXStandalone.CodeSigning
 
         static SignTarget SignMachOFile(FileToSign file, SignFlags flags)
         {
-            using (var machOFile = new FileStream(file.Path, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (var machOFile = new FileStream(file.Path, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
             {
                 var result = MachOSigner.CodeSign(machOFile, SignFlags.None, out var machOSignResult);
                 if (result == SigningError.Ok || result == SigningErrorType.AlreadySigned)

@@ -15,7 +15,8 @@ namespace UnityEditor.OSXStandalone.CodeSigning
         InvalidMachOFile, // Attempted to sign a file not recognized as a univeral or 64 bit mach-o binary
         FileIsNotMachO, // Fat binary failed to sign, but the failed signature was not actually a MachO file.
         MachOIs32Bit, // Mach-O 32 bit binaries are supported by macOS, but not here.
-        SignatureSectionIsNotLast // the code signature section is not last
+        SignatureSectionIsNotLast, // the code signature section is not last
+        Ok // File was signed
     }
 
     struct SigningError
@@ -57,7 +58,7 @@ namespace UnityEditor.OSXStandalone.CodeSigning
             }
         }
 
-        public static SigningError Ok => new SigningError(SigningErrorType.AlreadySigned);
+        public static SigningError Ok => new SigningError(SigningErrorType.Ok);
 
         // Magic number will be one of MachOMagicNumber32/64.
         public static SigningError MachOWithUnsupportedMagicNumber(uint magic, string path) { return new SigningError(SigningErrorType.UnrecognizedMagicNumber, path); }
@@ -67,6 +68,10 @@ namespace UnityEditor.OSXStandalone.CodeSigning
         public static SigningError PListNotFound(string path) { return new SigningError(SigningErrorType.PListFileNotFound, path); }
         public static SigningError InvalidFatMachO(string path) { return new SigningError(SigningErrorType.InvalidMachOFile, path); }
         public static SigningError InvalidMachO(string path) { return new SigningError(SigningErrorType.FileIsNotMachO, path); }
+        public static SigningError AlreadySigned(string path) { return new SigningError(SigningErrorType.AlreadySigned, path); }
+        public static SigningError FileTooLarge(string path) { return new SigningError(SigningErrorType.FileTooLarge, path); }
+        public static SigningError MachOIs32Bit(string path) { return new SigningError(SigningErrorType.MachOIs32Bit, path); }
+        public static SigningError SignatureSectionIsNotLast(string path) { return new SigningError(SigningErrorType.SignatureSectionIsNotLast, path); }
 
         SigningError(SigningErrorType error, string path = null)
         {
