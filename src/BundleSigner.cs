@@ -168,7 +168,7 @@ namespace UnityEditor.OSXStandalone.CodeSigning
                 if (kind == BundleFileKind.MachO)
                 {
                     // Files in framework subfolders are resources.
-                    if (Path.GetDirectoryName(subDir).IndexOf('.') != -1)
+                    if (Path.GetFileName(Path.GetDirectoryName(subDir)).IndexOf('.') != -1)
                         subdirKind = BundleFileKind.Unknown;
                 }
 

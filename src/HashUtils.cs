@@ -166,6 +166,10 @@ namespace UnityEditor.OSXStandalone.CodeSigning
             var hasher = GetHasher(hashType);
             try
             {
+                // An empty file is never read, but still gets its hash.
+                if (bytesLeft == 0)
+                    hasher.TransformFinalBlock(fileStreamBuffer, 0, 0);
+
                 while (bytesLeft > 0)
                 {
                     var bytesToRead = (int)Math.Min(bytesLeft, fileStreamBuffer.Length);
@@ -210,6 +214,13 @@ namespace UnityEditor.OSXStandalone.CodeSigning
             var sha256 = GetHasher(HashType.SHA256);
             try
             {
+                // An empty file is never read, but still gets its hashes.
+                if (bytesLeft == 0)
+                {
+                    sha1.TransformFinalBlock(fileStreamBuffer, 0, 0);
+                    sha256.TransformFinalBlock(fileStreamBuffer, 0, 0);
+                }
+
                 while (bytesLeft > 0)
                 {
                     var bytesToRead = (int)Math.Min(bytesLeft, fileStreamBuffer.Length);

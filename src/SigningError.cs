@@ -92,7 +92,7 @@ namespace UnityEditor.OSXStandalone.CodeSigning
         public override bool Equals(object obj)
         {
             if (ReferenceEquals(null, obj)) return false;
-            return obj is SigningErrorType && Equals((SigningErrorType)obj);
+            return obj is SigningError other ? Equals(other) : obj is SigningErrorType && Equals((SigningErrorType)obj);
         }
 
         public override int GetHashCode()

@@ -12,6 +12,7 @@ namespace UnityEditor.OSXStandalone.CodeSigning.Tests
         {
             var bundle = TestFiles.LayOutBundle(Path.Combine(TestFiles.NewDirectory(), "Game.app"));
             var contents = Path.Combine(bundle, "Contents");
+            File.WriteAllBytes(Path.Combine(contents, "Resources", "empty.txt"), new byte[0]);
             var output = new StringWriter();
             var console = Console.Out;
             Console.SetOut(output);
@@ -30,7 +31,8 @@ namespace UnityEditor.OSXStandalone.CodeSigning.Tests
             Assert.Equal("warning: " + Path.Combine(contents, "Frameworks", "libfoo.dylib") + " should have been code signed", output.ToString().Substring(0, output.ToString().IndexOf(", but")));
 
             var files2 = TestFiles.ReadFiles2(bundle);
-            Assert.Equal(new[] { "Frameworks/libfoo.dylib", "PkgInfo", "PlugIns/Nested.bundle", "Resources/data.txt" }, files2.Keys);
+            Assert.Equal(new[] { "Frameworks/libfoo.dylib", "PkgInfo", "PlugIns/Nested.bundle", "Resources/data.txt", "Resources/empty.txt" }, files2.Keys);
+            Assert.Equal(Convert.ToBase64String(SHA256.HashData(new byte[0])), files2["Resources/empty.txt"]["hash2"]);
             Assert.Equal(Convert.ToBase64String(SHA256.HashData(File.ReadAllBytes(Path.Combine(contents, "Resources", "data.txt")))), files2["Resources/data.txt"]["hash2"]);
             var dylib = TestFiles.ReadSignatures(Path.Combine(contents, "Frameworks", "libfoo.dylib"))[0];
             Assert.Equal(Convert.ToBase64String(dylib.CodeDirectoryHash, 0, 20), files2["Frameworks/libfoo.dylib"]["cdhash"]);
