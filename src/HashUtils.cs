@@ -55,7 +55,6 @@ namespace UnityEditor.OSXStandalone.CodeSigning
 
             for (int i = 0; i < dataLen; ++i)
             {
-                var value = data[i];
                 chars[2*i] = DigitToHex((byte)(data[i] >> 4));
                 chars[2*i+1] = DigitToHex((byte)(data[i] & 0xF));
             }
