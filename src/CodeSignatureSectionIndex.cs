@@ -7,7 +7,7 @@ namespace UnityEditor.OSXStandalone.CodeSigning
     {
         public BigEndianUInt type;
         // This file offset is relative to the start of the CodeSignatureSegmentHeader.
-        // It's the offset to a CodeSignatureSection, starting with a CodeSignatureSection.
+        // It's the offset to a section, starting with its CodeSignatureSection header.
         public BigEndianUInt offset;
     }
 }
